@@ -114,9 +114,8 @@ public class WindowsSettingsManager
             {
                 if (key != null)
                 {
-                    // The backup step always looks in HKLM (see BackupRegistryValue), while this
-                    // value is written under HKCU.
-                    BackupRegistryValue(@"Software\Microsoft\Windows\CurrentVersion\Explorer\VisualEffects", "VisualFXSetting");
+                    // This value lives under HKCU, so the backup is read from (and restored to) HKCU.
+                    BackupRegistryValue(@"Software\Microsoft\Windows\CurrentVersion\Explorer\VisualEffects", "VisualFXSetting", Registry.CurrentUser);
                     // 2 = Adjust for best performance, 0 = Let Windows choose
                     key.SetValue("VisualFXSetting", performanceMode ? 2 : 0, RegistryValueKind.DWord);
                     StatusChanged?.Invoke(this, $"Visual effects set to {(performanceMode ? "performance" : "default")} mode");
@@ -184,9 +183,9 @@ public class WindowsSettingsManager
     }
 
     /// <summary>
-    /// Backs up a registry value before changing it
+    /// Backs up a registry value before changing it, from HKLM unless another hive is given
     /// </summary>
-    private void BackupRegistryValue(string keyPath, string valueName)
+    private void BackupRegistryValue(string keyPath, string valueName, RegistryKey? hive = null)
     {
         try
         {
@@ -196,26 +195,24 @@ public class WindowsSettingsManager
             if (_backups.ContainsKey(backupKey))
                 return; // Already backed up
 
-            using (var key = Registry.LocalMachine.OpenSubKey(keyPath))
+            var root = hive ?? Registry.LocalMachine;
+            using (var key = root.OpenSubKey(keyPath))
             {
-                if (key != null)
-                {
-                    object? value = key.GetValue(valueName);
-                    // GetValueKind throws when the value does not exist. The catch then swallows
-                    // it, so values that were absent before the change get no backup and are never
-                    // removed on restore.
-                    var kind = key.GetValueKind(valueName);
+                // A value (or key) that does not exist yet is backed up as absent (Value null), so
+                // that restore deletes it.
+                object? value = key?.GetValue(valueName);
+                var kind = value != null ? key!.GetValueKind(valueName) : RegistryValueKind.Unknown;
 
-                    // Backups live only in memory for this instance and are lost when the process
-                    // exits.
-                    _backups[backupKey] = new RegistryBackup
-                    {
-                        KeyPath = keyPath,
-                        ValueName = valueName,
-                        Value = value,
-                        Kind = kind
-                    };
-                }
+                // Backups live only in memory for this instance and are lost when the process
+                // exits.
+                _backups[backupKey] = new RegistryBackup
+                {
+                    Hive = root,
+                    KeyPath = keyPath,
+                    ValueName = valueName,
+                    Value = value,
+                    Kind = kind
+                };
             }
         }
         catch { }
@@ -232,13 +229,16 @@ public class WindowsSettingsManager
         {
             try
             {
-                using (var key = Registry.LocalMachine.CreateSubKey(backup.KeyPath))
+                using (var key = backup.Hive.CreateSubKey(backup.KeyPath))
                 {
-                    // Entries with a null value are not written back, so they stay at whatever
-                    // this class set.
+                    // A value that was absent before the first change is deleted again.
                     if (key != null && backup.Value != null)
                     {
                         key.SetValue(backup.ValueName, backup.Value, backup.Kind);
+                    }
+                    else
+                    {
+                        key?.DeleteValue(backup.ValueName, throwOnMissingValue: false);
                     }
                 }
             }
@@ -256,6 +256,7 @@ public class WindowsSettingsManager
     /// </summary>
     private class RegistryBackup
     {
+        public RegistryKey Hive { get; set; } = Registry.LocalMachine;
         public string KeyPath { get; set; } = "";
         public string ValueName { get; set; } = "";
         public object? Value { get; set; }
