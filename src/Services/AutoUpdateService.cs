@@ -21,7 +21,9 @@ public class AutoUpdateService
         {
             StatusChanged?.Invoke(this, "Checking for updates...");
             
-            var response = await _httpClient.GetStringAsync(UPDATE_CHECK_URL);
+            // DORLALIA_UPDATE_URL, when set, is checked instead of the default address
+            var checkUrl = Environment.GetEnvironmentVariable("DORLALIA_UPDATE_URL") ?? UPDATE_CHECK_URL;
+            var response = await _httpClient.GetStringAsync(checkUrl);
             var updateInfo = JsonSerializer.Deserialize<UpdateInfo>(response);
             
             if (updateInfo != null)
