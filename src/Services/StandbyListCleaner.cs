@@ -78,6 +78,9 @@ public class StandbyListCleaner : IDisposable
         _cancellation = null;
     }
 
+    /// <summary>
+    /// Stops the auto-cleaner and frees its cancellation source
+    /// </summary>
     public void Dispose()
     {
         Stop();

@@ -103,7 +103,6 @@ namespace ModernWpf.Controls
                 };
                 if (step == 0) return;
                 Value += step;
-                _box.Text = Value.ToString(CultureInfo.CurrentCulture);
                 e.Handled = true;
             };
         }

@@ -36,7 +36,7 @@ public class StandbyListCleanerTests
     [Fact]
     public async Task CleanNow_WhenThePurgeFails_ReportsItAndCleansNothing()
     {
-        // ntdll does not exist on this machine, so the purge fails as it does without the privilege.
+        // ntdll does not exist on this machine, so the purge throws.
         using var cleaner = new StandbyListCleaner();
         var messages = new List<string>();
         var cleaned = false;
