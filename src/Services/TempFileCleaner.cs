@@ -14,6 +14,12 @@ public class TempFileCleaner
     public event EventHandler<string>? StatusChanged;
     public event EventHandler<CleanupResult>? CleanupCompleted;
 
+    // As SearchOption.AllDirectories (hidden and system items included), but past unreadable folders
+    private static readonly EnumerationOptions AllDirectoriesSkippingDenied = new()
+    {
+        RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32
+    };
+
     /// <summary>
     /// Runs the whole sweep on a pool thread, so StatusChanged and CleanupCompleted are raised off
     /// the caller's thread. Each source has its own try so one failing source never stops the ones
@@ -198,7 +204,8 @@ public class TempFileCleaner
                     {
                         // AllDirectories on each top-level subfolder reaches every nested file.
                         // Root files were already handled above, so no file is visited twice.
-                        var subFiles = Directory.GetFiles(subDir, searchPattern, SearchOption.AllDirectories);
+                        // A nested folder that cannot be read is skipped, not the whole subfolder.
+                        var subFiles = Directory.GetFiles(subDir, searchPattern, AllDirectoriesSkippingDenied);
                         foreach (var file in subFiles)
                         {
                             try
@@ -223,7 +230,7 @@ public class TempFileCleaner
             // Try to delete empty subdirectories
             try
             {
-                var allDirs = Directory.GetDirectories(path, "*", SearchOption.AllDirectories);
+                var allDirs = Directory.GetDirectories(path, "*", AllDirectoriesSkippingDenied);
                 // Sorting by path length puts longer, deeper paths first. A child is therefore
                 // emptied and deleted before its parent is checked, so nested empty trees collapse
                 // in one pass.

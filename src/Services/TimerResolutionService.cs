@@ -117,9 +117,10 @@ public class TimerResolutionService
     }
 
     /// <summary>
-    /// Gets current timer resolution information
+    /// Gets current timer resolution information. The native minimum resolution is the coarsest,
+    /// so it is the largest interval in ms
     /// </summary>
-    public (double CurrentMs, double MinimumMs, double MaximumMs) GetTimerInfo()
+    public (double MaximumMs, double MinimumMs, double CurrentMs) GetTimerInfo()
     {
         try
         {
