@@ -205,7 +205,7 @@ public partial class MainWindow : Window
         
         if (_timerResolutionService.IsSet)
         {
-            UpdateStatus($"Resetting timer resolution...");
+            UpdateStatus("Resetting timer resolution...");
             if (_timerResolutionService.ResetTimerResolution())
             {
                 SetTimerResolutionButton.Content = "Set Timer Resolution";
